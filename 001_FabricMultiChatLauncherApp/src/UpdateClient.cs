@@ -1,7 +1,6 @@
 using System.IO;
 using System.Threading;
 using System.Windows;
-using FabricMultiChat.Launcher.Core;
 
 namespace FabricMultiChat.Launcher.App;
 

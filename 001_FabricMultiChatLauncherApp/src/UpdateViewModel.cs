@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows;
-using FabricMultiChat.Launcher.Core;
 
 namespace FabricMultiChat.Launcher.App;
 

@@ -61,3 +61,35 @@ public sealed class Toolchain(Storage storage,Downloads downloads){
 /// a captured context.
 /// </summary>
 public sealed class InlineProgress<T>(Action<T> action):IProgress<T>{public void Report(T value)=>action(value);}
+/// <summary>
+/// Verified downloads into the cache folder: a copy is moved into place only after its size and
+/// hash match the transfer, so the cache never holds a partial or altered file.
+/// </summary>
+public sealed class Downloads(string cache,HttpClient? client):IDisposable{
+ readonly HttpClient http=client??new HttpClient();readonly bool owned=client is null;
+ public async Task<string> GetAsync(Transfer transfer,IProgress<double>? progress,CancellationToken token){
+  if(string.IsNullOrWhiteSpace(transfer.Url))throw new InvalidDataException("No hay dirección de descarga para "+transfer.Name+".");
+  // The cached copy keeps the file name of its URL; a verified copy is reused with no request.
+  var path=SafePaths.Under(cache,Path.GetFileName(new Uri(transfer.Url).LocalPath));
+  if(await ValidAsync(path,transfer,token))return path;
+  Directory.CreateDirectory(Path.GetDirectoryName(path)!);var temp=path+".part-"+Guid.NewGuid().ToString("N");
+  try{
+   progress?.Report(0);
+   using(var response=await http.GetAsync(transfer.Url,HttpCompletionOption.ResponseHeadersRead,token)){
+    response.EnsureSuccessStatusCode();
+    await using var input=await response.Content.ReadAsStreamAsync(token);await using var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None);
+    var buffer=new byte[81920];long done=0;
+    for(int read;(read=await input.ReadAsync(buffer,token))>0;){await output.WriteAsync(buffer.AsMemory(0,read),token);done+=read;if(done>transfer.Size)break;progress?.Report((double)done/Math.Max(1,transfer.Size));}
+   }
+   if(!await ValidAsync(temp,transfer,token))throw new InvalidDataException("La descarga de "+transfer.Name+" no coincide con su tamaño o su firma.");
+   File.Move(temp,path,true);progress?.Report(1);return path;
+  }finally{if(File.Exists(temp))File.Delete(temp);}
+ }
+ public static async Task<bool> ValidAsync(string path,Transfer transfer,CancellationToken token){
+  if(!File.Exists(path)||new FileInfo(path).Length!=transfer.Size)return false;
+  using System.Security.Cryptography.HashAlgorithm hash=transfer.Algorithm switch{"sha256"=>System.Security.Cryptography.SHA256.Create(),"sha512"=>System.Security.Cryptography.SHA512.Create(),_=>throw new InvalidDataException("Algoritmo de verificación no admitido: "+transfer.Algorithm)};
+  await using var stream=File.OpenRead(path);
+  return Convert.ToHexString(await hash.ComputeHashAsync(stream,token)).Equals(transfer.Hash,StringComparison.OrdinalIgnoreCase);
+ }
+ public void Dispose(){if(owned)http.Dispose();}
+}

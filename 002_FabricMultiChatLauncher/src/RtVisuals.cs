@@ -10,7 +10,7 @@ public static class RtVisuals
     /// <summary>Stable, version-neutral order of the quality presets.</summary>
     public static readonly string[] Presets = ["custom", "performance1080", "performance1440", "balanced1440", "quality1440", "ultra"];
     /// <summary>Versioned state inside the game instance, used to preserve GUI values.</summary>
-    public const string StateFile = "radiante/divercraft-vulkan/visuals.json";
+    public const string StateFile = "radiante/calvitro-vulkan/visuals.json";
     const string Prefix = "render_pipeline.module.ray_tracing.attribute.";
 
     /// <summary>Validates the visual preferences.</summary>
@@ -98,6 +98,42 @@ public static class RtVisuals
         // input holds only the managed pairs.
         lines.AddRange(remaining.Select(p => $"{p.Key}={p.Value}"));
         return string.Join('\n', lines) + '\n';
+    }
+
+    /// <summary>
+    /// Reads back what AddFiles writes, for RTX profiles only. A value that is missing, unreadable
+    /// or outside what Validate accepts keeps the one given.
+    /// </summary>
+    public static GraphicsPreferences Read(Storage storage, Profile profile, GraphicsPreferences p)
+    {
+        if (!profile.IsRtx) return p;
+        var root = storage.Game(profile);
+        Dictionary<string, string> Values(string relative) { var path = SafePaths.Under(root, relative); return File.Exists(path) ? Pairs(File.ReadAllText(path)) : []; }
+        var cfg = Values("radiante/shaders/world/ray_tracing/vanilla-pt.zip.txt");
+        var options = Values("radiante/options.properties");
+        JsonObject? state = null;
+        var statePath = SafePaths.Under(root, StateFile);
+        if (File.Exists(statePath))
+            try { state = JsonNode.Parse(File.ReadAllText(statePath)) as JsonObject; }
+            catch (System.Text.Json.JsonException) { }
+        string? Text(string key) => state?[key] is JsonValue value && value.TryGetValue(out string? text) ? text : null;
+        bool Flag(string key, bool fallback) => cfg.GetValueOrDefault(Prefix + key) switch { "render_pipeline.true" => true, "render_pipeline.false" => false, _ => fallback };
+        // Fractions are stored as value/100 (0.45 for 45), so scale 100 turns them back.
+        static int Number(Dictionary<string, string> values, string key, double scale, int min, int max, int fallback) =>
+            double.TryParse(values.GetValueOrDefault(key), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value)
+                && Math.Round(value * scale) is var number && number >= min && number <= max ? (int)number : fallback;
+        return p with
+        {
+            VisualPreset = Text("preset") is { } preset && Presets.Contains(preset) ? preset : p.VisualPreset,
+            ResourcePackTier = Text("packTier") is "auto" or "256" or "512" ? Text("packTier")! : p.ResourcePackTier,
+            ConnectedGlass = Flag("seamless_glass", p.ConnectedGlass),
+            WorldGlassReflections = Flag("divercraft_world_glass", p.WorldGlassReflections),
+            FoliageMotion = Number(cfg, Prefix + "divercraft_wind_strength", 100, 0, 100, p.FoliageMotion),
+            ReflectionDistance = Number(cfg, Prefix + "divercraft_reflection_distance", 1, 32, 256, p.ReflectionDistance),
+            WaterReflection = Number(cfg, Prefix + "divercraft_water_reflection", 100, 100, 400, p.WaterReflection),
+            MaterialRelief = Flag("enable_parallax", p.MaterialRelief),
+            DayBrightness = Number(options, "dayBrightness", 1, 0, 200, p.DayBrightness)
+        };
     }
 
     /// <summary>Transactional merge of files on top of an existing prepared draft.</summary>
@@ -268,7 +304,7 @@ public static class RtVisuals
         // Performance presets keep temporal filtering on; every other preset, including a missing
         // one, is treated as eligible for this change.
         var fixedPreset = (state["preset"]?.ToString() ?? "custom").StartsWith("performance", StringComparison.Ordinal);
-        var width = SafePaths.Under(root, "radiante/divercraft-vulkan/settings.json");
+        var width = SafePaths.Under(root, GraphicsSettings.VulkanSettingsFile);
         if (!fixedPreset && File.Exists(width))
             try
             {
@@ -279,7 +315,7 @@ public static class RtVisuals
                     && settings["temporal"]?.GetValue<bool>() == true)
                 {
                     settings["temporal"] = false;
-                    add["radiante/divercraft-vulkan/settings.json"] = settings.ToJsonString(JsonFiles.Options) + "\n";
+                    add[GraphicsSettings.VulkanSettingsFile] = settings.ToJsonString(JsonFiles.Options) + "\n";
                 }
             }
             catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidOperationException) { }
@@ -390,10 +426,10 @@ public static class RtVisuals
             {
                 ["firstPersonShadow"] = "true"
             });
-        var settingsPath = SafePaths.Under(root, "radiante/divercraft-vulkan/settings.json");
+        var settingsPath = SafePaths.Under(root, GraphicsSettings.VulkanSettingsFile);
         // The settings file is replaced wholesale with both flags on, which undoes the v2 temporal
         // change and drops any other keys.
-        if (File.Exists(settingsPath)) add["radiante/divercraft-vulkan/settings.json"] = "{\"selective\":true,\"temporal\":true}\n";
+        if (File.Exists(settingsPath)) add[GraphicsSettings.VulkanSettingsFile] = "{\"selective\":true,\"temporal\":true}\n";
         var optionsPath2 = SafePaths.Under(root, "options.txt");
         if (File.Exists(optionsPath2))
         {

@@ -125,7 +125,7 @@ public static class RtVisuals
         return p with
         {
             VisualPreset = Text("preset") is { } preset && Presets.Contains(preset) ? preset : p.VisualPreset,
-            ResourcePackTier = Text("packTier") is "auto" or "256" or "512" ? Text("packTier")! : p.ResourcePackTier,
+            ResourcePackTier = Text("packTier") is ("auto" or "256" or "512") and var tier ? tier : p.ResourcePackTier,
             ConnectedGlass = Flag("seamless_glass", p.ConnectedGlass),
             WorldGlassReflections = Flag("divercraft_world_glass", p.WorldGlassReflections),
             FoliageMotion = Number(cfg, Prefix + "divercraft_wind_strength", 100, 0, 100, p.FoliageMotion),

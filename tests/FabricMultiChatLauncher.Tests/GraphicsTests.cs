@@ -46,6 +46,11 @@ public sealed class GraphicsTests
         var read = GraphicsSettings.Read(service.Storage, profile);
         Assert.Equal(("quality1440", true, false, false), (read.VisualPreset, read.PathTracing, read.ConnectedGlass, read.WorldGlassReflections));
         Assert.Equal((65, 256, 150, 80), (read.FoliageMotion, read.ReflectionDistance, read.WaterReflection, read.DayBrightness));
+
+        // A value that Validate would refuse is not read back: the default stays.
+        var shader = Game(service, profile, GraphicsSettings.ShaderSettingsFile);
+        File.WriteAllText(shader, File.ReadAllText(shader).Replace("divercraft_reflection_distance=256", "divercraft_reflection_distance=999"));
+        Assert.Equal(160, GraphicsSettings.Read(service.Storage, profile).ReflectionDistance);
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using FabricMultiChat.Launcher;
 
 namespace FabricMultiChatLauncher.Tests;
 
+[Collection("server")]
 public sealed class RulesTests
 {
     static byte[] Zip(params (string Name, string Text)[] entries)
@@ -61,6 +62,22 @@ public sealed class RulesTests
         Assert.False(File.Exists(Path.Combine(storage.Game(profile), "mods", "new.jar")));
         var otherVersion = Zip(("modrinth.index.json", index.Replace("26.3", "26.1")));
         await Assert.ThrowsAsync<InvalidDataException>(() => installer.InstallAsync(profile, otherVersion, "java", 4096, null, default));
+    }
+
+    [Fact]
+    public async Task InstallSkipsFilesThatTheClientDoesNotSupport()
+    {
+        var storage = StandInServer.NewStorage();
+        var profile = Catalog.Get("26.3-fluid");
+        using var downloads = new Downloads(storage.Cache, null);
+        var installer = new ProfileInstaller(storage, downloads);
+        using var pack = new ZipArchive(new MemoryStream(Assets.Pack(profile)));
+        using var reader = new StreamReader(pack.GetEntry("modrinth.index.json")!.Open());
+        var index = reader.ReadToEnd().Replace("\"client\": \"required\"", "\"client\": \"unsupported\"");
+        await installer.InstallAsync(profile, Zip(("modrinth.index.json", index), ("overrides/mods/own.jar", "own")), "java", 4096, null, default);
+        Assert.False(Directory.Exists(storage.Cache));
+        Assert.False(File.Exists(Path.Combine(storage.Game(profile), "mods", "placeholder-mod.jar")));
+        Assert.Equal(["mods/own.jar"], installer.ReadState(profile)!.ManagedSha256.Keys);
     }
 
     [Fact]

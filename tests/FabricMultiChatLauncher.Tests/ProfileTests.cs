@@ -29,8 +29,9 @@ public sealed class ProfileTests
         using (var expected = new MemoryStream()) { jar.CopyTo(expected); Assert.Equal(expected.ToArray(), File.ReadAllBytes(Jar(storage, profile))); }
         using (var http = new HttpClient())
             Assert.Equal(await http.GetByteArrayAsync("http://localhost:47321/mods/placeholder-mod.jar"), File.ReadAllBytes(Path.Combine(storage.Game(profile), "mods", "placeholder-mod.jar")));
-        Assert.Equal("0.2.45-mc26.3-fluid", service.Installer.ReadState(profile)!.VersionId);
-        Assert.Contains("mods/placeholder-mod.jar", service.Installer.ReadState(profile)!.ManagedSha256.Keys);
+        var state = service.Installer.ReadState(profile)!;
+        Assert.Equal("0.2.45-mc26.3-fluid", state.VersionId);
+        Assert.Contains("mods/placeholder-mod.jar", state.ManagedSha256.Keys);
         Assert.True(await service.Installer.IsReadyAsync(profile, default));
     }
 

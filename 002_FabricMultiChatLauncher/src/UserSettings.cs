@@ -15,7 +15,7 @@ public sealed class UserSettings
     /// Missing entries fall back to the profile default; any stored value is forced into 2048–16384
     /// MB, e.g. 1024 becomes 2048.
     /// </summary>
-    public int MemoryFor(Profile p) => Math.Clamp(MemoryMb.GetValueOrDefault(p.Id, p.DefaultMemoryMb), 2048, 16384);
+    public int MemoryFor(Profile p) => Math.Clamp(MemoryMb?.GetValueOrDefault(p.Id, p.DefaultMemoryMb) ?? p.DefaultMemoryMb, 2048, 16384);
     public bool ToolsFor(Profile p)
     {
         // The dictionary can be null after reading a settings file with an explicit null; then the

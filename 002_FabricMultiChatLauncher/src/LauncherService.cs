@@ -25,15 +25,16 @@ public sealed class LauncherService : IDisposable
             return false;
         // A Prism process counts only if its executable is the one this launcher manages; another
         // install with the same name is ignored.
+        bool running = false;
         foreach (var process in Process.GetProcessesByName("prismlauncher"))
             using (process)
                 try
                 {
-                    if (string.Equals(process.MainModule?.FileName, expected, StringComparison.OrdinalIgnoreCase))
-                        return true;
+                    if (!running && string.Equals(process.MainModule?.FileName, expected, StringComparison.OrdinalIgnoreCase))
+                        running = true;
                 }
                 catch (Win32Exception) { continue; }
-        return false;
+        return running;
     }
 
     public async Task PrepareAsync(Profile profile, int memory,

@@ -169,7 +169,7 @@ private void SelectiveRt_Changed(object sender,RoutedEventArgs e){if(loading||pr
 /// On DX12 profiles, unchecking the radiance cache also clears cached lighting. UpdateRayTracing
 /// then disables that box on DX12 and RTX profiles while the cache is off.
 /// </summary>
-private void RadianceCache_Changed(object sender,RoutedEventArgs e){if(CachedLightingCheck==null||profile?.IsDx12!=true)return;if(RadianceCacheCheck.IsChecked==false)CachedLightingCheck.IsChecked=false;UpdateRayTracing();}
+private void RadianceCache_Changed(object sender,RoutedEventArgs e){if(CachedLightingCheck==null)return;if(profile?.IsDx12==true&&RadianceCacheCheck.IsChecked==false)CachedLightingCheck.IsChecked=false;UpdateRayTracing();}
 /// <summary>
 /// The null checks let this run before every named element exists, because checkbox handlers call
 /// it directly. Visibility and enabled state both follow the ray tracing checkbox. Native AA

@@ -228,10 +228,10 @@ public static class RtVisuals
     {
         if (!profile.IsRtx) return;
         var root = storage.Game(profile);
-        var inputs = SafePaths.Under(root, StateFile);
+        var statePath = SafePaths.Under(root, StateFile);
         var state = new JsonObject();
-        if (File.Exists(inputs))
-            try { state = JsonNode.Parse(File.ReadAllText(inputs)) as JsonObject ?? new JsonObject(); }
+        if (File.Exists(statePath))
+            try { state = JsonNode.Parse(File.ReadAllText(statePath)) as JsonObject ?? new JsonObject(); }
             catch (System.Text.Json.JsonException) { }
         // The version marker makes the step run once; comparing the value as a string accepts
         // either number 1 or string "1".
@@ -284,10 +284,10 @@ public static class RtVisuals
     {
         if (!profile.IsRtx) return;
         var root = storage.Game(profile);
-        var inputs = SafePaths.Under(root, StateFile);
+        var statePath = SafePaths.Under(root, StateFile);
         var state = new JsonObject();
-        if (File.Exists(inputs))
-            try { state = JsonNode.Parse(File.ReadAllText(inputs)) as JsonObject ?? new JsonObject(); }
+        if (File.Exists(statePath))
+            try { state = JsonNode.Parse(File.ReadAllText(statePath)) as JsonObject ?? new JsonObject(); }
             catch (System.Text.Json.JsonException) { }
         if (state["clarityVersion"]?.ToString() == "1") return;
         var add = new Dictionary<string, string>();
@@ -304,14 +304,14 @@ public static class RtVisuals
         // Performance presets keep temporal filtering on; every other preset, including a missing
         // one, is treated as eligible for this change.
         var fixedPreset = (state["preset"]?.ToString() ?? "custom").StartsWith("performance", StringComparison.Ordinal);
-        var width = SafePaths.Under(root, GraphicsSettings.VulkanSettingsFile);
-        if (!fixedPreset && File.Exists(width))
+        var settingsPath = SafePaths.Under(root, GraphicsSettings.VulkanSettingsFile);
+        if (!fixedPreset && File.Exists(settingsPath))
             try
             {
                 // Temporal filtering is turned off only when both flags are true. A non-boolean
                 // value throws InvalidOperationException, which is caught below and leaves the
                 // file alone.
-                if (JsonNode.Parse(File.ReadAllText(width)) is JsonObject settings && settings["selective"]?.GetValue<bool>() == true
+                if (JsonNode.Parse(File.ReadAllText(settingsPath)) is JsonObject settings && settings["selective"]?.GetValue<bool>() == true
                     && settings["temporal"]?.GetValue<bool>() == true)
                 {
                     settings["temporal"] = false;
@@ -336,10 +336,10 @@ public static class RtVisuals
     {
         if (!profile.IsRtx) return;
         var root = storage.Game(profile);
-        var inputs = SafePaths.Under(root, StateFile);
+        var statePath = SafePaths.Under(root, StateFile);
         var state = new JsonObject();
-        if (File.Exists(inputs))
-            try { state = JsonNode.Parse(File.ReadAllText(inputs)) as JsonObject ?? new JsonObject(); }
+        if (File.Exists(statePath))
+            try { state = JsonNode.Parse(File.ReadAllText(statePath)) as JsonObject ?? new JsonObject(); }
             catch (System.Text.Json.JsonException) { }
         // This step has its own version marker of "3", so it still runs on profiles that already
         // completed v1 and v2.
@@ -351,8 +351,8 @@ public static class RtVisuals
         var updatedPipeline = pipeline;
         // The pipeline is rewritten only in PRESET mode; with no file present, the empty text
         // never matches.
-        var hyperPreset = Regex.IsMatch(pipeline, @"(?m)^mode:\s*PRESET\s*$");
-        if (File.Exists(pipelinePath) && hyperPreset)
+        var presetMode = Regex.IsMatch(pipeline, @"(?m)^mode:\s*PRESET\s*$");
+        if (File.Exists(pipelinePath) && presetMode)
         {
             updatedPipeline = Regex.Replace(pipeline, @"(?m)^presetName:\s*render_pipeline\.preset\.rt_dlss\s*$",
                 "presetName: render_pipeline.preset.rt_nrd_dlss");
@@ -365,7 +365,7 @@ public static class RtVisuals
         }
         // The check runs against the rewritten pipeline, so the rt_dlss to rt_nrd_dlss rename does
         // not count as rt_nrd, because the end anchor needs an exact match.
-        var neural = Regex.IsMatch(updatedPipeline, @"(?m)^presetName:\s*render_pipeline\.preset\.rt_nrd\s*$");
+        var native = Regex.IsMatch(updatedPipeline, @"(?m)^presetName:\s*render_pipeline\.preset\.rt_nrd\s*$");
         if (File.Exists(config))
         {
             var text = File.ReadAllText(config);
@@ -393,8 +393,8 @@ public static class RtVisuals
             }
             // nrd_signals is set only in PRESET mode or when no pipeline exists, which leaves
             // manual pipelines alone.
-            if (hyperPreset || string.IsNullOrEmpty(pipeline))
-                safe[$"{Prefix}nrd_signals"] = neural ? "render_pipeline.false" : "render_pipeline.true";
+            if (presetMode || string.IsNullOrEmpty(pipeline))
+                safe[$"{Prefix}nrd_signals"] = native ? "render_pipeline.false" : "render_pipeline.true";
             foreach (var n in new[] { "original", "enhanced", "fresnel", "shadow_tint", "glass_tint", "emission", "caustics", "medium_clamp" })
                 safe[Prefix + "bedrock_" + n] = "render_pipeline.true";
             Default("divercraft_water_reflection", "2.0", "1.0");
@@ -430,10 +430,10 @@ public static class RtVisuals
         // The settings file is replaced wholesale with both flags on, which undoes the v2 temporal
         // change and drops any other keys.
         if (File.Exists(settingsPath)) add[GraphicsSettings.VulkanSettingsFile] = "{\"selective\":true,\"temporal\":true}\n";
-        var optionsPath2 = SafePaths.Under(root, "options.txt");
-        if (File.Exists(optionsPath2))
+        var gameOptionsPath = SafePaths.Under(root, "options.txt");
+        if (File.Exists(gameOptionsPath))
         {
-            var original = File.ReadAllText(optionsPath2);
+            var original = File.ReadAllText(gameOptionsPath);
             // Render distance is clamped to at most 12. Values of 12 or below, and non-numeric
             // matches, are left unchanged; the optional \r keeps CRLF files matching.
             var updated = Regex.Replace(original, @"(?m)^renderDistance:(\d+)\r?$", m => int.TryParse(m.Groups[1].Value, out var d) && d > 12 ? "renderDistance:12" : m.Value);

@@ -78,13 +78,13 @@ catch(Exception ex) when(ex is IOException||ex is JsonException){return feature+
 private string ReadDx12Status()
 {var path=Path.Combine(service.Storage.Game(profile),"radiante","calvitro-dx12","status.json");
 try{if(!File.Exists(path)||new FileInfo(path).Length>8192)return "El proveedor seleccionado se comprobará al abrir un mundo con este perfil.";
-var report=JsonFiles.Read<Dx12Report>(path);var usesDlss=report?.Upscaler=="dlss";var selected=usesDlss?"DLSS":"FSR";
-if(report?.Active==true&&report.Upscaler!=activeUpscaler)return (activeUpscaler=="dlss"?"DLSS":"FSR")+" seleccionado en estos ajustes. El último registro corresponde a "+selected+"; aplica los cambios y reinicia Minecraft.";
+var report=JsonFiles.Read<Dx12Report>(path);var usesDlss=report?.Upscaler=="dlss";var reported=usesDlss?"DLSS":"FSR";
+if(report?.Active==true&&report.Upscaler!=activeUpscaler)return (activeUpscaler=="dlss"?"DLSS":"FSR")+" seleccionado en estos ajustes. El último registro corresponde a "+reported+"; aplica los cambios y reinicia Minecraft.";
 if(report?.Active==true)return $"Último registro: DirectX 12 activo · {(usesDlss?report.Provider:"FSR "+report.Provider)} · {(report.Ml?"escalado con IA":"escalado analítico")}.";
 // This case covers a provider that initialised but has no frames and no error. Anything not
 // matched here, including an inactive report with an error, falls through to the Vulkan fallback
 // message.
-if(report!=null&&report.Provider.Length>0&&report.Frames==0&&string.IsNullOrWhiteSpace(report.Error))return "DirectX 12 inicializado · "+selected+". Todavía no hay fotogramas confirmados de una partida.";
+if(report!=null&&report.Provider.Length>0&&report.Frames==0&&string.IsNullOrWhiteSpace(report.Error))return "DirectX 12 inicializado · "+reported+". Todavía no hay fotogramas confirmados de una partida.";
 return "Último registro: DX12 no se pudo activar; se utilizó la alternativa Vulkan. Consulta el registro del perfil para ver el motivo.";}
 catch(Exception ex) when(ex is IOException||ex is JsonException){return "El estado de DX12 se comprobará en el próximo arranque del juego.";}}
 /// <summary>
@@ -191,7 +191,7 @@ if(profile.UsesRadiante){SwitchToFluency=true;Close();return;}
 // kept. Turbo profiles get 500 FPS and the rest get 120.
 Load(new GraphicsPreferences{RayTracing=false,FrameGeneration="off",RenderDistance=8,SimulationDistance=5,MaxFps=profile.IsTurbo?500:120,Vsync=false});ResultText.Text="Ajustes moderados seleccionados. Pulsa Aplicar ajustes para guardarlos.";}
 private void Balanced_Click(object sender,RoutedEventArgs e)
-{if(profile.IsRtx){var reliefCurrent=Collect();Load(reliefCurrent with{RayTracing=true,DlssMode="quality",FsrMode="quality",FsrScalePercent=0,FrameGeneration="off",OutputResolution="NATIVE",SelectiveRayTracing=false,LightTemporalFilter=false,LightBounces=Math.Max(4,reliefCurrent.LightBounces)});ResultText.Text="Más detalle seleccionado: trazado completo y filtro NRD, conservando la tecnología de imagen elegida. Pulsa Aplicar ajustes.";return;}
+{if(profile.IsRtx){var current=Collect();Load(current with{RayTracing=true,DlssMode="quality",FsrMode="quality",FsrScalePercent=0,FrameGeneration="off",OutputResolution="NATIVE",SelectiveRayTracing=false,LightTemporalFilter=false,LightBounces=Math.Max(4,current.LightBounces)});ResultText.Text="Más detalle seleccionado: trazado completo y filtro NRD, conservando la tecnología de imagen elegida. Pulsa Aplicar ajustes.";return;}
 // DX12 with ray tracing off changes only native AA and output. With ray tracing on, it falls
 // through to the full reset below.
 if(profile.IsDx12){if(RayTracingCheck.IsChecked!=true){Load(Collect()with{NativeAaEnabled=true,NativeAaSharpness=40,OutputResolution="NATIVE",FrameGeneration="off"});ResultText.Text="Nitidez 40 seleccionada a resolución completa. Pulsa Aplicar ajustes.";return;}}

@@ -64,14 +64,14 @@ public static class PrismConfig {
         values["JvmArgs"] = "--enable-native-access=ALL-UNNAMED" + (profile.UsesRadiante || profile.IsTurbo ? " -Xss8M" : "");
         IniFile.Write(cfgPath, values);
 
-        // The loader version here must match the "0.19.5" that InstallAsync requires in the pack
-        // manifest.
+        // The loader version is the same Catalog.LoaderVersion that InstallAsync requires in the
+        // pack manifest.
         var pack = new {
             formatVersion = 1,
             components = new[] {
                 new { uid = "net.minecraft", version = profile.GameVersion },
                 new { uid = "net.fabricmc.intermediary", version = profile.GameVersion },
-                new { uid = "net.fabricmc.fabric-loader", version = "0.19.5" }
+                new { uid = "net.fabricmc.fabric-loader", version = Catalog.LoaderVersion }
             }
         };
         JsonFiles.Write(Path.Combine(root, "mmc-pack.json"), pack);

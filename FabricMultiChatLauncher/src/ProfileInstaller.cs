@@ -44,7 +44,7 @@ public sealed class ProfileInstaller {
         using var zip = new ZipArchive(new MemoryStream(package), ZipArchiveMode.Read);
         await using var input = zip.GetEntry("modrinth.index.json")?.Open() ?? throw new InvalidDataException("Falta el manifiesto del perfil.");
         var index = await JsonSerializer.DeserializeAsync<PackIndex>(input, JsonFiles.Options, token) ?? throw new InvalidDataException("El manifiesto del perfil está vacío.");
-        if (index.FormatVersion != 1 || index.Dependencies.GetValueOrDefault("minecraft") != profile.GameVersion || index.Dependencies.GetValueOrDefault("fabric-loader") != "0.19.5")
+        if (index.FormatVersion != 1 || index.Dependencies.GetValueOrDefault("minecraft") != profile.GameVersion || index.Dependencies.GetValueOrDefault("fabric-loader") != Catalog.LoaderVersion)
             throw new InvalidDataException("El paquete no corresponde a la versión de este perfil.");
 
         var game = storage.Game(profile);

@@ -41,7 +41,7 @@ public static class UpdateHandoff
     {
         // The version being installed by this build is fixed; an update that is not newer is
         // refused before anything is started.
-        if (!update.IsNewerThan("0.2.45"))
+        if (!update.IsNewerThan(Catalog.Version))
             throw new InvalidOperationException("Esta versión ya está instalada.");
         // The manifest is verified again here so the download is checked against the signed
         // release, not against whatever the caller passed in.
@@ -106,7 +106,7 @@ public static class UpdateHandoff
         var update = UpdateTrust.Verify(context.Manifest, null);
         // The helper only installs the version it was built as; a signed manifest for a different
         // release is refused.
-        if (update.Release.Version != "0.2.45")
+        if (update.Release.Version != Catalog.Version)
             throw new InvalidDataException("El ejecutable no corresponde a la versión firmada.");
         var self = Environment.ProcessPath ?? throw new IOException("No se puede localizar la actualización.");
         if (!await Downloads.ValidAsync(self, new Transfer(update.Release.Url, update.Release.Sha256, "sha256", update.Release.Size, "actualización"), timeout.Token))
@@ -132,7 +132,7 @@ public static class UpdateHandoff
             // No token is passed, so once the parent has exited the swap is not cut short by the
             // 45 second limit.
             backup = await ReplaceAsync(self, target, context.TargetHash, update.Release.Sha256, CancellationToken.None);
-            storage.Log($"Launcher actualizado a 0.2.45. Ejecutable anterior: {backup}");
+            storage.Log($"Launcher actualizado a {Catalog.Version}. Ejecutable anterior: {backup}");
             UpdateInstalledVersion(target);
             Restart(target, storage.Root, context.RestartCheckReport, context.Manifest);
         }
@@ -223,7 +223,7 @@ public static class UpdateHandoff
             // being updated, so a separate copy does not rewrite the installed entry.
             if (location != null && string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(location)),
                                                   Path.GetDirectoryName(target), StringComparison.OrdinalIgnoreCase))
-                item?.SetValue("DisplayVersion", "0.2.45");
+                item?.SetValue("DisplayVersion", Catalog.Version);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException) { }
     }

@@ -41,7 +41,7 @@ public sealed class LauncherViewModel : Observable, IDisposable
     public LauncherService Service { get; }
     public UserSettings Settings { get; }
     public UpdateViewModel Updates { get; }
-    public string VersionLabel => "0.2.45 · CALVITRO";
+    public string VersionLabel => Catalog.Version + " · CALVITRO";
     public Profile Selected => Catalog.Get(Settings.SelectedProfile);
     public string SelectedTitle => Selected.Title;
     public string ProfileCountLabel => Catalog.Profiles.Select(p => p.GameVersion).Distinct().Count() + " VERSIONES · " + Profiles.Count + " PERFILES";

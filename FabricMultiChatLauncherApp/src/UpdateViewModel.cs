@@ -31,7 +31,7 @@ public sealed class UpdateViewModel : Observable, IDisposable
         get => installing;
         private set { installing = value; Changed(); }
     }
-    public string CurrentVersion => "Versión instalada: 0.2.45";
+    public string CurrentVersion => "Versión instalada: " + Catalog.Version;
     public string Status { get => status; private set { status = value; Changed(); } }
     public string ReleaseNotes => available?.Release.Notes ?? "";
     public string AvailableTitle => "Calvitro " + available?.Release.Version + " disponible";
@@ -68,9 +68,9 @@ public sealed class UpdateViewModel : Observable, IDisposable
         try
         {
             var update = await client.CheckAsync(operation.Token);
-            // This version string must match CurrentVersion and VersionLabel, or a release equal
-            // to the running build is offered as new.
-            available = update.IsNewerThan("0.2.45") ? update : null;
+            // Catalog.Version is the running build, as CurrentVersion and VersionLabel show it, so a
+            // release equal to it is not offered as new.
+            available = update.IsNewerThan(Catalog.Version) ? update : null;
             Status = available is not null ? "Hay una nueva versión. Puedes actualizar y reiniciar cuando quieras." : "Tienes la última versión publicada del launcher.";
             NotifyRelease();
         }

@@ -123,10 +123,8 @@ public static class GraphicsSettings
         var config = ReadChatOptions(Path.Combine(root, "config", "fabricmultichat.json"));
         bool rt = profile.UsesRadiante && Flag(radiante, "rayTracingEnabled", true);
         // Pipeline values look like "<key>.balanced", so the last dot segment is the mode.
-        string? saved = ReadAttribute(pipeline, DlssModeKey)?.Split('.').Last();
-        var dlss = saved ?? "balanced";
-        saved = ReadAttribute(pipeline, FsrModeKey)?.Split('.').Last();
-        var fsr = saved ?? "balanced";
+        var dlss = ReadAttribute(pipeline, DlssModeKey)?.Split('.').Last() ?? "balanced";
+        var fsr = ReadAttribute(pipeline, FsrModeKey)?.Split('.').Last() ?? "balanced";
         SavedVulkanSettings? savedVulkan = null;
         SavedVulkanUpscaler? savedUpscaler = null;
         if (profile.IsRtx)
@@ -156,11 +154,9 @@ public static class GraphicsSettings
         bool native = profile.IsRtx && Regex.IsMatch(pipeline, @"(?m)^presetName:\s*render_pipeline\.preset\.rt_nrd\s*$");
         var vulkanUpscaler = !profile.IsRtx ? "dlss" : native ? "native" :
             Regex.IsMatch(pipeline, @"(?m)^presetName:\s*render_pipeline\.preset\.rt_nrd_fsr\s*$") ? "fsr" : "dlss";
-        int fpsFromProfile = profile.UsesRadiante ? Number(radiante, "maxFps", Number(options, "maxFps", 120)) :
-            Number(options, "maxFps", 120);
         return RtVisuals.Read(storage, profile, new GraphicsPreferences
         {
-            NativeRayTracing = profile.IsRtx && Regex.IsMatch(pipeline, @"(?m)^presetName:\s*render_pipeline\.preset\.rt_nrd\s*$"),
+            NativeRayTracing = native,
             VulkanUpscaler = vulkanUpscaler,
             SelectiveRayTracing = profile.IsRtx && savedVulkan?.Selective == true,
             LightTemporalFilter = savedVulkan?.Temporal ?? true,
@@ -168,7 +164,8 @@ public static class GraphicsSettings
             ClearWater = profile.IsRtx && double.TryParse(shader.GetValueOrDefault("render_pipeline.module.ray_tracing.attribute.water_texture_layer"), NumberStyles.Float, CultureInfo.InvariantCulture, out var water) && water <= .1,
             RenderDistance = Number(options, "renderDistance", 8),
             SimulationDistance = Number(options, "simulationDistance", 5),
-            MaxFps = fpsFromProfile,
+            MaxFps = profile.UsesRadiante ? Number(radiante, "maxFps", Number(options, "maxFps", 120)) :
+                Number(options, "maxFps", 120),
             Vsync            = profile.UsesRadiante ? Flag(radiante, "vsync", Flag(options, "enableVsync", false)) : Flag(options, "enableVsync", false),
             BackgroundFps    = (config?["backgroundFpsEnabled"]?.GetValue<bool>() == true)
                 ? Math.Min(Number(radiante, "inactivityFpsLimit", 260), config?["backgroundFps"]?.GetValue<int>() ?? 30)

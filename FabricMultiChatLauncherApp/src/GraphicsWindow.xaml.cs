@@ -203,9 +203,9 @@ private void Performance_Click(object sender,RoutedEventArgs e)
 {if(profile.IsRtx){Load(GraphicsSettings.NativeVulkanPerformance(profile,Collect()));ResultText.Text="RT selectivo, resolución nativa y agua natural seleccionados. DLSS y Frame Gen quedan desactivados. Pulsa Aplicar ajustes.";return;}
 // Non-DX12 profiles get a fresh record, and DX12 profiles keep the collected settings passed to
 // NativePerformance.
-var performance=profile.IsDx12?GraphicsSettings.NativePerformance(profile,Collect()):new GraphicsPreferences{RayTracing=false,FrameGeneration="off",RenderDistance=8,SimulationDistance=5,MaxFps=220,OutputResolution="NATIVE",Vsync=false};Load(performance);
+Load(profile.IsDx12?GraphicsSettings.NativePerformance(profile,Collect()):new GraphicsPreferences{RayTracing=false,FrameGeneration="off",RenderDistance=8,SimulationDistance=5,MaxFps=220,OutputResolution="NATIVE",Vsync=false});
 ResultText.Text="Modo normal seleccionado: suavizado nativo a resolución completa, sin trazado ni Frame Gen. Prioriza los FPS reales. Pulsa Aplicar ajustes.";}
-private void Nvidia_Click(object sender,RoutedEventArgs e){try{var current=Collect();var optimized=GraphicsSettings.OptimizeForNvidia(profile,current);Load(optimized);ResultText.Text=optimized.RayTracing?"DLSS seleccionado conservando tu calidad y los rebotes. Se ajusta la caché para reducir trabajo y memoria. Pulsa Aplicar ajustes.":"DLSS seleccionado conservando el suavizado nativo, la nitidez y tus preferencias de trazado. Pulsa Aplicar ajustes.";}catch(Exception ex){ResultText.Text=ex.Message;}}
+private void Nvidia_Click(object sender,RoutedEventArgs e){try{var optimized=GraphicsSettings.OptimizeForNvidia(profile,Collect());Load(optimized);ResultText.Text=optimized.RayTracing?"DLSS seleccionado conservando tu calidad y los rebotes. Se ajusta la caché para reducir trabajo y memoria. Pulsa Aplicar ajustes.":"DLSS seleccionado conservando el suavizado nativo, la nitidez y tus preferencias de trazado. Pulsa Aplicar ajustes.";}catch(Exception ex){ResultText.Text=ex.Message;}}
 /// <summary>
 /// Collect reads the controls back into a record. The int casts expect a selection, which Fill
 /// always provides. Options a profile does not support are written as fixed values: ray tracing and
@@ -220,7 +220,7 @@ FsrSharpness=(int)SharpnessChoice.SelectedItem,OutputResolution=(string?)OutputC
 /// <summary>
 /// Any failure from saving is shown in ResultText rather than thrown, so the window stays open.
 /// </summary>
-private void Apply_Click(object sender,RoutedEventArgs e){try{var prefs=Collect();service.ApplyGraphics(profile,prefs);ResultText.Text="Ajustes guardados para el próximo arranque. Se ha conservado una copia en la carpeta backups/graphics.";}catch(Exception ex){ResultText.Text=ex.Message;}}
+private void Apply_Click(object sender,RoutedEventArgs e){try{service.ApplyGraphics(profile,Collect());ResultText.Text="Ajustes guardados para el próximo arranque. Se ha conservado una copia en la carpeta backups/graphics.";}catch(Exception ex){ResultText.Text=ex.Message;}}
 private void Close_Click(object sender,RoutedEventArgs e)=>Close();
 /// <summary>
 /// Record equality compares by value, and Load de-duplicates these by Value.

@@ -86,7 +86,7 @@ public sealed record GraphicsPreferences
         if (!profile.UsesRadiante && (RayTracing || FrameGeneration != "off")) throw new ArgumentException("El trazado y Frame Gen solo están integrados en los perfiles RTX y AMD FSR experimentales.");
         // AMD allows FSR frame generation only; Reflex is rejected regardless of frame generation.
         if (profile.IsAmd && (FrameGeneration == "dlss" || Reflex)) throw new ArgumentException("El perfil AMD utiliza FSR Frame Gen y no admite DLSS ni NVIDIA Reflex.");
-        // Frame generation requires RayTracing even on profiles where line 73 already allows it,
+        // Frame generation requires RayTracing even on profiles where the UsesRadiante check allows it,
         // so both checks must hold together.
         if (!RayTracing && FrameGeneration != "off") throw new ArgumentException("Esta integración necesita el renderizador RTX para generar fotogramas. Desactiva Frame Gen o activa RTX.");
     }

@@ -112,8 +112,8 @@ Fill(SharpnessChoice,new[]{0,10,20,30,40,50,70,100},p.FsrSharpness);OutputChoice
 // Spanish locale, which would otherwise give "-0,5". Example: -0.25 gives "-0.25", and 0 gives "0"
 // for "Original". Collect parses it back the same way.
 string bias=p.TextureMipBias.ToString("0.##",CultureInfo.InvariantCulture);TextureDetailChoice.ItemsSource=((Choice[])TextureDetailChoice.ItemsSource).Where(x=>x.Label!="Personalizado actual").Append(new Choice(bias,"Personalizado actual")).DistinctBy(x=>x.Value).ToArray();TextureDetailChoice.SelectedValue=bias;
-// This call runs while loading is still true, before the lighting controls are filled. Line 79
-// repeats it once every control has its final value.
+// This call runs while loading is still true, before the lighting controls are filled. The end of
+// Load repeats it once every control has its final value.
 ReflexCheck.IsChecked=p.Reflex;UpdateRayTracing();
 Fill(BouncesChoice,new[]{1,2,3,4,6,8},p.LightBounces);RadianceCacheCheck.IsChecked=p.RadianceCache;CachedLightingCheck.IsChecked=p.CachedLighting;RayReorderingCheck.IsChecked=p.RayReordering;
 FogCheck.IsChecked=p.VolumetricFog;CloudsChoice.SelectedValue=p.Clouds;NativeRayTracingCheck.IsChecked=p.NativeRayTracing;SelectiveRtCheck.IsChecked=p.SelectiveRayTracing;LightTemporalCheck.IsChecked=p.LightTemporalFilter;PlayerReflectionsCheck.IsChecked=p.PlayerReflections;ClearWaterCheck.IsChecked=p.ClearWater;

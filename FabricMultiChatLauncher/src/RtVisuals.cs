@@ -109,7 +109,7 @@ public static class RtVisuals
         if (!profile.IsRtx) return p;
         var root = storage.Game(profile);
         Dictionary<string, string> Values(string relative) { var path = SafePaths.Under(root, relative); return File.Exists(path) ? Pairs(File.ReadAllText(path)) : []; }
-        var cfg = Values("radiante/shaders/world/ray_tracing/vanilla-pt.zip.txt");
+        var cfg = Values(GraphicsSettings.ShaderSettingsFile);
         var options = Values("radiante/options.properties");
         JsonObject? state = null;
         var statePath = SafePaths.Under(root, StateFile);
